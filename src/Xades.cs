@@ -1,0 +1,543 @@
+using RenvaTec;
+using Microsoft.Extensions.Logging;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Text;
+using System.Xml;
+
+namespace IxriLia
+{
+    /// <summary>
+    /// Appends long-term validation elements to an XAdES signature held in an XmlDocument. The
+    /// methods depend on each other's output: AddTimestamp creates UnsignedSignatureProperties,
+    /// which the other methods look up and append to, so AddTimestamp must run first.
+    /// </summary>
+    internal class Xades
+    {
+        private readonly ILogger _logger;
+
+        public Xades(ILogger logger)
+        {
+            _logger = logger;
+        }
+
+        /// <summary>
+        ///  Includes a timestamp in signature and creates UnsignedSignatureProperties element
+        /// </summary>
+        public void AddTimestamp(string url, XmlDocument xdoc)
+        {
+            var NameTable = new NameTable();
+            var namespaceManager = new XmlNamespaceManager(NameTable);
+
+            namespaceManager.AddNamespace("ns", Constants.s_XMLNS_XmlSignature);
+            namespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+
+            var signatureValueNode = xdoc.SelectSingleNode("//ns:SignatureValue", namespaceManager);
+
+            // c14n(Signature.SignatureValue)
+            var encoder = new ASCIIEncoding();
+            // The hash is taken over the ASCII bytes of the SignatureValue element's OuterXml,
+            // which is not a canonicalized form. Any change in how that node serializes changes
+            // the timestamped digest. SHA-1 is fixed here and does not follow the caller's digest
+            // choice.
+            var hash = SHA1.Create().ComputeHash(encoder.GetBytes(signatureValueNode.OuterXml));
+            var timestampRes = Timestamp.GetResponse(hash, url);
+
+            // Throws a NullReferenceException further down if the document has no
+            // UnsignedProperties element. CreateQualifiedPropertiesObject always emits one.
+            var UnsignedPropertiesNode = xdoc.SelectSingleNode("//xd:UnsignedProperties", namespaceManager);
+
+            var qualifyingSignaturePropertiesNamespaceManager = new XmlNamespaceManager(xdoc.NameTable);
+            qualifyingSignaturePropertiesNamespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+
+            var unsignedSignatureProperties = xdoc.CreateElement("xd", "UnsignedSignatureProperties", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+            // A new UnsignedSignatureProperties element is created on every call, so calling this
+            // twice gives two siblings. Later lookups use SelectSingleNode, which only ever picks
+            // the first one.
+            UnsignedPropertiesNode.AppendChild(unsignedSignatureProperties);
+
+            var signatureTimestamp = xdoc.CreateElement("xd", "SignatureTimeStamp", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+
+            XmlElement canonicalizationMethod = xdoc.CreateElement("CanonicalizationMethod", Constants.s_XMLNS_XmlSignature);
+            canonicalizationMethod.SetAttribute("Algorithm", "http://www.w3.org/TR/2001/REC-xml-c14n-20010315");
+            signatureTimestamp.AppendChild(canonicalizationMethod);
+
+            var encapsulatedTimeStamp = xdoc.CreateElement("xd", "EncapsulatedTimeStamp", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+            // The base64 text contains no markup characters, so assigning it to InnerXml adds only
+            // a text node.
+            encapsulatedTimeStamp.InnerXml = Convert.ToBase64String(timestampRes.GetEncoded());
+
+            signatureTimestamp.AppendChild(encapsulatedTimeStamp);
+
+            unsignedSignatureProperties.AppendChild(signatureTimestamp);
+        }
+
+        /// <summary>
+        /// Includes the references of the certificate chain and the signing certificate
+        /// in a CompleteCertificateRefs element of the UnsignedSignatureProperties.
+        /// </summary>
+        public void AddCompleteCertificateRefs(XmlDocument xdoc, CERT_DATA certData, RenvoLix digestAlg)
+        {
+            var NameTable = new NameTable();
+            var namespaceManager = new XmlNamespaceManager(NameTable);
+
+            namespaceManager.AddNamespace("ns", Constants.s_XMLNS_XmlSignature);
+            namespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+
+            // Requires AddTimestamp to have run, or this lookup returns null and the AppendChild
+            // below throws.
+            var unsignedSignaturePropertiesNode = xdoc.SelectSingleNode("//xd:UnsignedSignatureProperties", namespaceManager);
+
+            var qualifyingSignaturePropertiesNamespaceManager = new XmlNamespaceManager(xdoc.NameTable);
+            qualifyingSignaturePropertiesNamespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+
+            var completeCertificateRefs = xdoc.CreateElement("xd", "CompleteCertificateRefs", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+            unsignedSignaturePropertiesNode.AppendChild(completeCertificateRefs);
+
+            var CertRefs = xdoc.CreateElement("xd", "CertRefs", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+            completeCertificateRefs.AppendChild(CertRefs);
+
+            // Chain
+            var chainCertificates = new List<Org.BouncyCastle.X509.X509Certificate>();
+            foreach (X509Certificate2 certificadoCaCert in certData.CertChain)
+            {
+                chainCertificates.Add(Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(certificadoCaCert));
+            }
+            // The signing certificate is listed after the CA certificates, so the Cert entries
+            // follow the chain order first and end with the signer.
+            chainCertificates.Add(Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(certData.SignCert));
+
+            foreach (Org.BouncyCastle.X509.X509Certificate certs in chainCertificates)
+            {
+                var cert = xdoc.CreateElement("xd", "Cert", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+                CertRefs.AppendChild(cert);
+
+                var certDigest = xdoc.CreateElement("xd", "CertDigest", "http://uri.etsi.org/01903/v1.3.2#");
+                cert.AppendChild(certDigest);
+
+                var DigestMethod = xdoc.CreateElement("DigestMethod", "http://www.w3.org/2000/09/xmldsig#");
+                certDigest.AppendChild(DigestMethod);
+                DigestMethod.SetAttribute("Algorithm", Constants.s_digest2digestURI[digestAlg]);
+
+                var DigestValue = xdoc.CreateElement("DigestValue", "http://www.w3.org/2000/09/xmldsig#");
+                certDigest.AppendChild(DigestValue);
+
+                var certificate = new X509Certificate2(Org.BouncyCastle.Security.DotNetUtilities.ToX509Certificate(certs));
+                // digestAlg must be user provided
+                var hash = (HashAlgorithm)CryptoConfig.CreateFromName(digestAlg.ToString());
+                DigestValue.InnerXml = Convert.ToBase64String(hash.ComputeHash(certificate.RawData));
+
+                var issuerSerial = xdoc.CreateElement("xd", "IssuerSerial", "http://uri.etsi.org/01903/v1.3.2#");
+                cert.AppendChild(issuerSerial);
+
+                var X509IssuerName = xdoc.CreateElement("X509IssuerName", "http://www.w3.org/2000/09/xmldsig#");
+                issuerSerial.AppendChild(X509IssuerName);
+                X509IssuerName.InnerXml = certificate.Issuer;
+
+                var x509Data = new KeyInfoX509Data((X509Certificate)certificate);
+                var issuerName = certificate.Issuer;
+                x509Data.AddIssuerSerial(issuerName, certificate.GetSerialNumberString());
+
+                var X509SerialNumber = xdoc.CreateElement("X509SerialNumber", "http://www.w3.org/2000/09/xmldsig#");
+                issuerSerial.AppendChild(X509SerialNumber);
+                // X509SerialNumber gets whatever serial string the KeyInfoX509Data entry holds,
+                // taken from GetSerialNumberString, which is hexadecimal.
+                X509SerialNumber.InnerXml = ((X509IssuerSerial)(x509Data.IssuerSerials[0])).SerialNumber;
+            }
+        }
+
+        /// <summary>
+        /// Includes the CRL lists of the chain
+        /// </summary>
+        public void AddCompleteCrlRefs(XmlDocument xdoc, X509Certificate2 xcer, RenvoLix digestAlg)
+        {
+            var chain = new ChainAndCrl(_logger);
+            // The CRLs are looked up from the given certificate alone. AddCertificateAndCrlValues
+            // passes the signing certificate, so both methods should see the same CRL set.
+            var chainCrl = chain.GetCRLs(Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(xcer));
+
+            var namespaceManagerTable = new NameTable();
+            var namespaceManager = new XmlNamespaceManager(namespaceManagerTable);
+
+            namespaceManager.AddNamespace("ns", Constants.s_XMLNS_XmlSignature);
+            namespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+
+            var unsignedSignaturePropertiesNode = xdoc.SelectSingleNode("//xd:UnsignedSignatureProperties", namespaceManager);
+
+            var qualifyingSignaturePropertiesNamespaceManager = new XmlNamespaceManager(xdoc.NameTable);
+            qualifyingSignaturePropertiesNamespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+
+            var completeRevocationRefs = xdoc.CreateElement("xd", "CompleteRevocationRefs", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+            unsignedSignaturePropertiesNode.AppendChild(completeRevocationRefs);
+
+            var CRLRefs = xdoc.CreateElement("xd", "CRLRefs", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+            completeRevocationRefs.AppendChild(CRLRefs);
+
+            foreach (Org.BouncyCastle.X509.X509Crl crl in chainCrl)
+            {
+                var CRLRef = xdoc.CreateElement("xd", "CRLRef", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+                CRLRefs.AppendChild(CRLRef);
+
+                var DigestAlgAndValue = xdoc.CreateElement("xd", "DigestAlgAndValue", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+                CRLRef.AppendChild(DigestAlgAndValue);
+
+                var DigestMethod = xdoc.CreateElement("DigestMethod", "http://www.w3.org/2000/09/xmldsig#");
+                DigestAlgAndValue.AppendChild(DigestMethod);
+                DigestMethod.SetAttribute("Algorithm", Constants.s_digest2digestURI[digestAlg]);
+
+                var DigestValue = xdoc.CreateElement("DigestValue", "http://www.w3.org/2000/09/xmldsig#");
+                DigestAlgAndValue.AppendChild(DigestValue);
+
+                // digestAlg must be user provided
+                var hash = (HashAlgorithm)CryptoConfig.CreateFromName(digestAlg.ToString());
+                DigestValue.InnerXml = Convert.ToBase64String(hash.ComputeHash(crl.GetEncoded()));
+
+                var CRLIdentifier = xdoc.CreateElement("xd", "CRLIdentifier", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+                CRLRef.AppendChild(CRLIdentifier);
+
+                var Issuer = xdoc.CreateElement("xd", "Issuer", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+                CRLIdentifier.AppendChild(Issuer);
+                // IssuerDN is written in BouncyCastle's string form, which can differ from the
+                // .NET Issuer format used for certificates.
+                Issuer.InnerXml = $"{crl.IssuerDN}";
+
+                var IssueTime = xdoc.CreateElement("xd", "IssueTime", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+                CRLIdentifier.AppendChild(IssueTime);
+                // The "Z" in the pattern is a literal suffix. ThisUpdate is assumed to already be
+                // in UTC, and no conversion happens here.
+                IssueTime.InnerXml = crl.ThisUpdate.ToString("yyyy-MM-dd'T'HH:mm:ssZ");
+            }
+        }
+
+        /// <summary>
+        /// Includes the SigAndRefs into xdoc, the canonicalized SingatureValue element (excluding any parent's namespaces),<br/>
+        /// the canonicalized SignatureTimeStamp element, if included (excluding any parent's namespaces),<br/>
+        /// the canonicalized CompleteCertificateRefs element and the canonicalized Complete Revocation Refs element.<br/>
+        /// IMPORTANT: What is added is the Unsigned Sign and Refs Properties, not the Unsigned Properties.<br/>
+        /// Finally adds Sign and Refs element including the timestamp. (Step 4.3.3 Unsigned Properties)
+        /// </summary>
+        public void AddSigAndRefsElement(XmlDocument xdoc, X509Certificate2 xcer, string hashAlgURI, string tsaUrl)
+        {
+            string SigandRefs = string.Empty;
+            string Canon_SV = string.Empty;
+            string Canon_TS = string.Empty;
+            string Canon_CCRefs = string.Empty;
+            string Canon_CRLrefs = string.Empty;
+
+            // Holds the prefixed xmlns declarations of the root element, excluding the default
+            // namespace. These are re-declared on each rebuilt fragment so canonicalization sees
+            // the inherited namespaces. They are sorted so the attribute order is stable.
+            var knst = new List<string>();
+
+            var doc_aux = new XmlDocument();
+            var transformAux = new XmlDsigC14NTransform();
+
+            //  Getting parent namespaces
+            for (var i = 0; i < xdoc.DocumentElement.Attributes.Count; i++)
+            {
+                if (!xdoc.DocumentElement.Attributes[i].Name.Equals("xmlns") && xdoc.DocumentElement.Attributes[i].Name.Contains("xmlns"))
+                {
+                    knst.Add(" " + xdoc.DocumentElement.Attributes[i].Name + "=\"" + xdoc.DocumentElement.Attributes[i].Value + "\"");
+                }
+            }
+            knst.Sort();
+
+            // c14n(Signature.SignatureValue)
+            var SigValue = (XmlElement)xdoc.GetElementsByTagName("SignatureValue", Constants.s_XMLNS_XmlSignature)[0];
+            if (SigValue != null)
+            {
+                var SigValueStr = "<SignatureValue xmlns=\"http://www.w3.org/2000/09/xmldsig#\"";
+                for (var i = 0; i < knst.Count; i++)
+                {
+                    SigValueStr += knst[i];
+                }
+                // Only the first child's text is kept, so the SignatureValue's own attributes,
+                // such as an Id, are dropped from the canonical form.
+                SigValueStr += ">" + SigValue.ChildNodes[0].Value + "</SignatureValue>";
+
+                doc_aux.LoadXml(SigValueStr);
+
+                transformAux.LoadInput(doc_aux);
+                var s = (Stream)transformAux.GetOutput();
+                using (var sr = new StreamReader(s))
+                {
+                    Canon_SV = sr.ReadToEnd();
+                }
+            }
+
+            // c14n(Signature.[...].UnsignedProperties.UnsignedSignatureProperties.SignatureTimeStamp)
+            SigValue = (XmlElement)xdoc.GetElementsByTagName("SignatureTimeStamp", Constants.s_XMLNS_ETSI_01903_v1_3_2)[0];
+            if (SigValue != null)
+            {
+                var SigValueStr = "<SignatureTimeStamp Id=\"SignatureTimeStamp\" xmlns=\"http://uri.etsi.org/01903/v1.3.2#\"";
+                for (var i = 0; i < knst.Count; i++)
+                {
+                    SigValueStr += knst[i];
+                }
+                // Only the first child (CanonicalizationMethod) is carried over, and the Id
+                // attribute is fixed text, so this fragment does not copy the document's element
+                // exactly.
+                SigValueStr += ">" + SigValue.ChildNodes[0].OuterXml + "</SignatureTimeStamp>";
+
+                doc_aux.LoadXml(SigValueStr);
+
+                transformAux.LoadInput(doc_aux);
+                var s = (Stream)transformAux.GetOutput();
+                using (var sr = new StreamReader(s))
+                {
+                    Canon_TS = sr.ReadToEnd();
+                }
+            }
+
+            // c14n(Signature.[...].UnsignedProperties.UnsignedSignatureProperties.CompleteCertificateRefs)
+            SigValue = (XmlElement)xdoc.GetElementsByTagName("CompleteCertificateRefs", Constants.s_XMLNS_ETSI_01903_v1_3_2)[0];
+            if (SigValue != null)
+            {
+                var SigValueStr = "<CompleteCertificateRefs Id=\"CompleteCertificationRefs\" xmlns=\"http://uri.etsi.org/01903/v1.3.2#\"";
+                for (var i = 0; i < knst.Count; i++)
+                {
+                    SigValueStr += knst[i];
+                }
+                SigValueStr += ">" + SigValue.ChildNodes[0].OuterXml + "</CompleteCertificateRefs>";
+
+                doc_aux.LoadXml(SigValueStr);
+
+                transformAux.LoadInput(doc_aux);
+                var s = (Stream)transformAux.GetOutput();
+                using (var sr = new StreamReader(s))
+                {
+                    Canon_CCRefs = sr.ReadToEnd();
+                }
+            }
+
+            // c14n(Signature.[...].UnsignedProperties.UnsignedSignatureProperties.CompleteRevocationRefs)
+            SigValue = (XmlElement)xdoc.GetElementsByTagName("CompleteRevocationRefs", Constants.s_XMLNS_ETSI_01903_v1_3_2)[0];
+            if (SigValue != null)
+            {
+                var SigValueStr = "<CompleteRevocationRefs Id=\"CompleteRevocationRefs\" xmlns=\"http://uri.etsi.org/01903/v1.3.2#\"";
+                for (var i = 0; i < knst.Count; i++)
+                {
+                    SigValueStr += knst[i];
+                }
+                // Unlike the two sections above, this one takes the whole InnerXml rather than
+                // only the first child.
+                SigValueStr += ">" + SigValue.InnerXml + "</CompleteRevocationRefs>";
+
+                doc_aux.LoadXml(SigValueStr);
+                transformAux.LoadInput(doc_aux);
+                var s = (Stream)transformAux.GetOutput();
+                using (var sr = new StreamReader(s))
+                {
+                    Canon_CRLrefs = sr.ReadToEnd();
+                }
+            }
+
+            // All
+            SigandRefs = Canon_SV + Canon_TS + Canon_CCRefs + Canon_CRLrefs;
+
+            var encoder = new ASCIIEncoding();
+            // The hash is SHA-1 over ASCII bytes. The hashAlgURI parameter does not take part.
+            var hash = SHA1.Create().ComputeHash(encoder.GetBytes(SigandRefs));
+            var timestampRes = Timestamp.GetResponse(hash, tsaUrl);
+
+            var NameTable = new NameTable();
+            var namespaceManager = new XmlNamespaceManager(NameTable);
+
+            namespaceManager.AddNamespace("ns", Constants.s_XMLNS_XmlSignature);
+            namespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+
+            // Despite its name, this variable holds UnsignedSignatureProperties. It must already
+            // exist.
+            var UnsignedPropertiesNode = xdoc.SelectSingleNode("//xd:UnsignedSignatureProperties", namespaceManager);
+
+            var qualifyingSignaturePropertiesNamespaceManager = new XmlNamespaceManager(xdoc.NameTable);
+            qualifyingSignaturePropertiesNamespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+
+            var sigAndRefsTimeStamp = xdoc.CreateElement("xd", "SigAndRefsTimeStamp", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+            UnsignedPropertiesNode.AppendChild(sigAndRefsTimeStamp);
+
+            XmlElement canonicalizationMethod = xdoc.CreateElement("CanonicalizationMethod", Constants.s_XMLNS_XmlSignature);
+            sigAndRefsTimeStamp.AppendChild(canonicalizationMethod);
+            canonicalizationMethod.SetAttribute("Algorithm", "http://www.w3.org/TR/2001/REC-xml-c14n-20010315");
+
+            var encapsulatedTimeStamp = xdoc.CreateElement("xd", "EncapsulatedTimeStamp", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+            sigAndRefsTimeStamp.AppendChild(encapsulatedTimeStamp);
+            encapsulatedTimeStamp.InnerXml = Convert.ToBase64String(timestampRes.GetEncoded());
+        }
+
+        /// <summary>
+        /// Includes CRL and CERT values, has to be included after the timestamp.
+        /// </summary>
+        /// <param name="certData">cert data</param>
+        public void AddCertificateAndCrlValues(XmlDocument xdoc, CERT_DATA certData, string hashAlgURI)
+        {
+            // Chain
+            var chainCertificates = new List<Org.BouncyCastle.X509.X509Certificate>();
+            foreach (X509Certificate2 certificadoCaCert in certData.CertChain)
+            {
+                chainCertificates.Add(Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(certificadoCaCert));
+            }
+            // The certificates are encoded in the same order as the Cert entries in
+            // AddCompleteCertificateRefs, with the signer last.
+            chainCertificates.Add(Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(certData.SignCert));
+
+            var chain = new ChainAndCrl(_logger);
+            var chainCrl = chain.GetCRLs(Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(certData.SignCert));
+
+            var NameTable = new NameTable();
+            var namespaceManager = new XmlNamespaceManager(NameTable);
+
+            namespaceManager.AddNamespace("ns", Constants.s_XMLNS_XmlSignature);
+            namespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+
+            var UnsignedPropertiesNode = xdoc.SelectSingleNode("//xd:UnsignedSignatureProperties", namespaceManager);
+            var qualifyingSignaturePropertiesNamespaceManager = new XmlNamespaceManager(xdoc.NameTable);
+            qualifyingSignaturePropertiesNamespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+
+            var completeCertificateRefsNode = xdoc.SelectSingleNode("//xd:CompleteCertificateRefs", namespaceManager);
+            var certificateValues = xdoc.CreateElement("xd", "CertificateValues", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+
+            // Add Certificate Values
+            UnsignedPropertiesNode.InsertAfter(certificateValues, completeCertificateRefsNode);
+
+            foreach (Org.BouncyCastle.X509.X509Certificate certs in chainCertificates)
+            {
+                var encapsulatedX509Certificate = xdoc.CreateElement("xd", "EncapsulatedX509Certificate", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+                certificateValues.AppendChild(encapsulatedX509Certificate);
+                // Cert
+                encapsulatedX509Certificate.InnerXml = Convert.ToBase64String(certs.GetEncoded());
+            }
+
+            // Add Revcation Values
+            var completeRevocationRefsNode = xdoc.SelectSingleNode("//xd:CompleteRevocationRefs", namespaceManager);
+            var revocationValues = xdoc.CreateElement("xd", "RevocationValues", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+
+            UnsignedPropertiesNode.InsertAfter(revocationValues, completeRevocationRefsNode);
+
+            var cRLValues = xdoc.CreateElement("xd", "CRLValues", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+            revocationValues.AppendChild(cRLValues);
+
+            foreach (Org.BouncyCastle.X509.X509Crl crl in chainCrl)
+            {
+                var encapsulatedCrlValue = xdoc.CreateElement("xd", "EncapsulatedCRLValue", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+                cRLValues.AppendChild(encapsulatedCrlValue);
+                // Crl
+                encapsulatedCrlValue.InnerXml = Convert.ToBase64String(crl.GetEncoded());
+            }
+        }
+
+        /// <summary>
+        /// Returns the signature qualifying properties reference
+        /// <br/>
+        /// &lt;Reference Type="http://uri.etsi.org/01903#SignedProperties" URI="#idSignedPropertiesObject"&gt;<br/>
+        ///  &lt;Transforms&gt;...&lt;/Transforms&gt;<br/>
+        ///  &lt;DigestMethod&gt;...&lt;/DigestMethod&gt;<br/>
+        ///  &lt;DigestValue&gt;...&lt;/DigestValue&gt;<br/>
+        ///&lt;/Reference&gt;
+        /// </summary>
+        public static Reference CreateQualifiedPropertiesReference()
+        {
+            var qualifyingPropertiesReference = new Reference("#idSignedPropertiesObject")
+            {
+                Type = "http://uri.etsi.org/01903#SignedProperties"
+            };
+
+            qualifyingPropertiesReference.AddTransform(new XmlDsigC14NTransform());
+            return qualifyingPropertiesReference;
+        }
+
+        /// <summary>
+        /// Returns an Object as a DataObject from Object string. Object contains QualifyingProperties and SignedProperties
+        /// </summary>
+        public static DataObject CreateQualifiedPropertiesObject(X509Certificate2 xcer, RenvoLix digestAlg)
+        {
+            var doc = new XmlDocument();
+            var namespaceManager = new XmlNamespaceManager(doc.NameTable);
+            namespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+
+            // Creating QualifyingProperties
+            XmlElement qualifyingProperties = doc.CreateElement("xd", "QualifyingProperties", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+            // The Target and Id strings must match the Id values used on the Signature element and
+            // in CreateQualifiedPropertiesReference ("#idSignedPropertiesObject").
+            qualifyingProperties.SetAttribute("Target", "#idPackageSignature");
+
+            // Creating SignedProperties
+            XmlElement signedProperties = doc.CreateElement("xd", "SignedProperties", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+            signedProperties.SetAttribute("Id", "idSignedProperties");
+
+            // Creating SignedSignatureProperties
+            XmlElement signedSignatureProperties = doc.CreateElement("xd", "SignedSignatureProperties", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+
+            // SigningTime
+            XmlElement signingTime = doc.CreateElement("xd", "SigningTime", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+            // The signing time is taken once, when the object is built, and is in UTC.
+            signingTime.InnerXml = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ssZ");
+            signedSignatureProperties.AppendChild(signingTime);
+
+            // SigningCertificate
+            XmlElement signingCertificate = doc.CreateElement("xd", "SigningCertificate", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+
+            XmlElement cert = doc.CreateElement("xd", "Cert", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+            XmlElement certDigest = doc.CreateElement("xd", "CertDigest", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+
+            XmlElement DigestMethod = doc.CreateElement("DigestMethod", Constants.s_XMLNS_XmlSignature);
+            DigestMethod.SetAttribute("Algorithm", Constants.s_digest2digestURI[digestAlg]);
+
+            XmlElement DigestValue = doc.CreateElement("DigestValue", "http://www.w3.org/2000/09/xmldsig#");
+            var hash = (HashAlgorithm)CryptoConfig.CreateFromName(digestAlg.ToString());
+            DigestValue.InnerXml = Convert.ToBase64String(hash.ComputeHash(xcer.RawData));
+
+            certDigest.AppendChild(DigestMethod);
+            certDigest.AppendChild(DigestValue);
+            cert.AppendChild(certDigest);
+
+            var issuerSerial = doc.CreateElement("xd", "IssuerSerial", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+            XmlElement X509IssuerName = doc.CreateElement("X509IssuerName", Constants.s_XMLNS_XmlSignature);
+            X509IssuerName.InnerXml = xcer.Issuer;
+            issuerSerial.AppendChild(X509IssuerName);
+
+            var x509Data = new KeyInfoX509Data(xcer);
+            var issuerName = xcer.Issuer;
+            x509Data.AddIssuerSerial(issuerName, xcer.GetSerialNumberString());
+
+            XmlElement X509SerialNumber = doc.CreateElement("X509SerialNumber", Constants.s_XMLNS_XmlSignature);
+            X509SerialNumber.InnerXml = ((X509IssuerSerial)(x509Data.IssuerSerials[0])).SerialNumber;
+            issuerSerial.AppendChild(X509SerialNumber);
+
+            cert.AppendChild(issuerSerial);
+
+            signingCertificate.AppendChild(cert);
+            signedSignatureProperties.AppendChild(signingCertificate);
+
+            // SignaturePolicyIdentifier
+            XmlElement SignaturePolicyIdentifier = doc.CreateElement("xd", "SignaturePolicyIdentifier", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+            XmlElement SignaturePolicyImplied = doc.CreateElement("xd", "SignaturePolicyImplied", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+            SignaturePolicyIdentifier.AppendChild(SignaturePolicyImplied);
+            signedSignatureProperties.AppendChild(SignaturePolicyIdentifier);
+
+            signedProperties.AppendChild(signedSignatureProperties);
+            qualifyingProperties.AppendChild(signedProperties);
+
+            // UnsignedProperties
+            XmlElement unsignedProperties = doc.CreateElement("xd", "UnsignedProperties", Constants.s_XMLNS_ETSI_01903_v1_3_2);
+            qualifyingProperties.AppendChild(unsignedProperties);
+
+            // The Object element is created without a namespace. DataObject.LoadXml copies its
+            // children, and the Id is set afterwards so it overrides any loaded Id.
+            XmlElement objetoxml = doc.CreateElement("Object");
+            objetoxml.AppendChild(qualifyingProperties);
+
+            var oDataObject = new DataObject();
+            oDataObject.LoadXml(objetoxml);
+            // This Id must equal the URI fragment in CreateQualifiedPropertiesReference, or
+            // reference resolution fails.
+            oDataObject.Id = "idSignedPropertiesObject";
+
+            return oDataObject;
+        }
+    }
+}

@@ -20,6 +20,9 @@ namespace IxriLia
         {
         }
 
+        public static readonly string s_XMLNS_XmlSignature = Namespaces.xmldsigURI;
+        public static readonly string s_XMLNS_ETSI_01903_v1_3_2 = Namespaces.etsiURI;
+
         public static Dictionary<RenvoLix, string> s_digest2sigalgorithmURI = new Dictionary<RenvoLix, string>()
         {
             {RenvoLix.SHA1, "http://www.w3.org/2000/09/xmldsig#rsa-sha1"},

@@ -12,6 +12,7 @@ using System.Xml;
 using RenvaTec;
 using RenvaTec.Exceptions;
 using IxriLia.Properties;
+using Security.Cryptography;
 using Microsoft.Extensions.Logging;
 
 namespace IxriLia
@@ -105,6 +106,8 @@ namespace IxriLia
                 var signingCert = new X509Certificate2(Resources.syraropdf, "1234",
                     X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable);
                 this._logger.LogDebug("Temporary certificate loaded, {subjectDN}", signingCert.Subject);
+                // Outside Windows (Mono) the key can't be reopened by container name; as loaded it signs SHA-256 already.
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT) return signingCert;
 
                 var keyContainerName = ((RSACryptoServiceProvider)signingCert.PrivateKey).CspKeyContainerInfo.KeyContainerName;
 

@@ -147,7 +147,7 @@ namespace IxriLia
             return null;
         }
 
-        private byte[] AddXadesInformation(byte[] xmlBytes, XML_SIG_CONTEXT sigContext)
+        private byte[] AddXadesInformation(byte[] xmlBytes, XML_SIG_CONTEXT sigContext, AsymmetricAlgorithm signingKey)
         {
             var xmlDoc = new XmlDocument
             {
@@ -169,8 +169,6 @@ namespace IxriLia
             nsManager.AddNamespace("ns", SignedXml.XmlDsigNamespaceUrl);
             var signInfoNode = xmlDoc.SelectSingleNode("//ns:Signature/ns:SignedInfo", nsManager) as XmlElement;
 
-            var tempCert = GetTempCertificate();
-            if (tempCert == null) return null;
             var signedXml = new ExtendedSignedXml(xmlDoc);
             var sigNode = xmlDoc.SelectSingleNode("//ns:Signature", nsManager) as XmlElement;
 
@@ -202,8 +200,7 @@ namespace IxriLia
             }
 
             // sign
-            var rsaSigner = (RSACryptoServiceProvider)tempCert.PrivateKey;
-            signedXml.SigningKey = rsaSigner;
+            signedXml.SigningKey = signingKey;
 
             // ReSharper disable once AssignNullToNotNullAttribute
             signedXml.SignedInfo.SignatureMethod = Constants.s_digest2sigalgorithmURI[sigContext.DigestAlg];
@@ -316,7 +313,7 @@ namespace IxriLia
                 xmlDoc.DocumentElement!.InnerXml += signedXml.GetXml().OuterXml;
                 var xmlBytes = sigContext.XmlEncoding.GetBytes(xmlDoc.DocumentElement.OuterXml);
 
-                var xmlWithXadesBytes = AddXadesInformation(xmlBytes, sigContext);
+                var xmlWithXadesBytes = AddXadesInformation(xmlBytes, sigContext, tempCert.PrivateKey);
 
                 var doc = new XmlDocument();
                 doc.LoadXml(sigContext.XmlEncoding.GetString(xmlWithXadesBytes));
@@ -663,7 +660,7 @@ namespace IxriLia
                 xmlDoc.DocumentElement!.InnerXml += signedXml.GetXml().OuterXml;
                 var xmlBytes = sigContext.XmlEncoding.GetBytes(xmlDoc.DocumentElement.OuterXml);
 
-                var xmlWithXadesBytes = AddXadesInformation(xmlBytes, sigContext);
+                var xmlWithXadesBytes = AddXadesInformation(xmlBytes, sigContext, signAlgorithm);
 
                 var doc = new XmlDocument();
                 doc.LoadXml(sigContext.XmlEncoding.GetString(xmlWithXadesBytes));

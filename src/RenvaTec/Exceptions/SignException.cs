@@ -7,7 +7,7 @@ namespace RenvaTec.Exceptions
     /// </summary>
     public class SignException : Exception
     {
-        public SignException(NorvoVex result, string message = null) : base(message ?? result.ToString())
+        public SignException(NorvoVex result) : base(result.ToString())
         {
             Result = result;
         }

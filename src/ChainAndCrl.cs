@@ -129,8 +129,8 @@ namespace IxriLia
                     foreach (var crl in s_cachedCrls[xcer])
                     {
 
-                        var nextupdate = crl.NextUpdate.Value;
-                        if (crl.NextUpdate.Value < DateTime.Now)
+                        var nextupdate = crl.NextUpdate;
+                        if (crl.NextUpdate < DateTime.Now)
                         {
                             RefreshCrlsForCert(xcer);
                         }

@@ -8,7 +8,7 @@ namespace IxriLia
     {
         // Content types for parts added to the package
         public const string DigitalSignatureOriginPart = "application/vnd.openxmlformats-package.digital-signature-origin";
-        public const string DigitalSignatureXmlSignaturePart = "application/vnd.openxmlformats-package.digital-signaturexmlsignature+xml";
-        public const string DigitalSignatureCertificatePart = "application/vnd.openxmlformats-package.digital-signaturecertificate";
+        public const string DigitalSignatureXmlSignaturePart = "application/vnd.openxmlformats-package.digital-signature-xmlsignature+xml";
+        public const string DigitalSignatureCertificatePart = "application/vnd.openxmlformats-package.digital-signature-certificate";
     }
 }

@@ -8,7 +8,7 @@ using Org.BouncyCastle.Tsp;
 namespace IxriLia
 {
     /// <summary>
-    /// An RFC 3161 client: asks a timestamp authority for a token over a SHA-1 hash.
+    /// An RFC 3161 client: asks a timestamp authority for a token over a SHA-256 hash.
     /// </summary>
     public static class Timestamp
     {
@@ -27,7 +27,7 @@ namespace IxriLia
             var requestGenerator = new TimeStampRequestGenerator();
             requestGenerator.SetCertReq(true);
             var nonce = BigInteger.ValueOf(new SecureRandom().NextLong()).Abs();
-            var request = requestGenerator.Generate(TspAlgorithms.Sha1, hash, nonce);
+            var request = requestGenerator.Generate(TspAlgorithms.Sha256, hash, nonce);
 
             byte[] responseBytes;
             using (var client = new HttpClient())

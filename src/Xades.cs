@@ -39,12 +39,12 @@ namespace IxriLia
             var signatureValueNode = xdoc.SelectSingleNode("//ns:SignatureValue", namespaceManager);
 
             // c14n(Signature.SignatureValue)
-            var encoder = new ASCIIEncoding();
-            // The hash is taken over the ASCII bytes of the SignatureValue element's OuterXml,
-            // which is not a canonicalized form. Any change in how that node serializes changes
-            // the timestamped digest. SHA-1 is fixed here and does not follow the caller's digest
-            // choice.
-            var hash = SHA1.Create().ComputeHash(encoder.GetBytes(signatureValueNode.OuterXml));
+            var transform = new XmlDsigC14NTransform();
+            // The hash is SHA-256 over the SignatureValue element as it stands in the document, with
+            // the inclusive C14N that the CanonicalizationMethod below names. SHA-256 is fixed here
+            // and does not follow the caller's digest choice.
+            transform.LoadInput(signatureValueNode.SelectNodes("descendant-or-self::node()|descendant-or-self::*/@*"));
+            var hash = transform.GetDigestedOutput(SHA256.Create());
             var timestampRes = Timestamp.GetResponse(hash, url);
 
             // Throws a NullReferenceException further down if the document has no
@@ -136,7 +136,7 @@ namespace IxriLia
 
                 var X509IssuerName = xdoc.CreateElement("X509IssuerName", "http://www.w3.org/2000/09/xmldsig#");
                 issuerSerial.AppendChild(X509IssuerName);
-                X509IssuerName.InnerXml = certificate.Issuer;
+                X509IssuerName.InnerText = certificate.Issuer;
 
                 var x509Data = new KeyInfoX509Data((X509Certificate)certificate);
                 var issuerName = certificate.Issuer;
@@ -144,8 +144,8 @@ namespace IxriLia
 
                 var X509SerialNumber = xdoc.CreateElement("X509SerialNumber", "http://www.w3.org/2000/09/xmldsig#");
                 issuerSerial.AppendChild(X509SerialNumber);
-                // X509SerialNumber gets whatever serial string the KeyInfoX509Data entry holds,
-                // taken from GetSerialNumberString, which is hexadecimal.
+                // X509SerialNumber gets the serial string that the KeyInfoX509Data entry holds:
+                // AddIssuerSerial turns the hexadecimal GetSerialNumberString into a decimal integer.
                 X509SerialNumber.InnerXml = ((X509IssuerSerial)(x509Data.IssuerSerials[0])).SerialNumber;
             }
         }
@@ -203,7 +203,7 @@ namespace IxriLia
                 CRLIdentifier.AppendChild(Issuer);
                 // IssuerDN is written in BouncyCastle's string form, which can differ from the
                 // .NET Issuer format used for certificates.
-                Issuer.InnerXml = $"{crl.IssuerDN}";
+                Issuer.InnerText = $"{crl.IssuerDN}";
 
                 var IssueTime = xdoc.CreateElement("xd", "IssueTime", Constants.s_XMLNS_ETSI_01903_v1_3_2);
                 CRLIdentifier.AppendChild(IssueTime);
@@ -214,8 +214,8 @@ namespace IxriLia
         }
 
         /// <summary>
-        /// Includes the SigAndRefs into xdoc, the canonicalized SingatureValue element (excluding any parent's namespaces),<br/>
-        /// the canonicalized SignatureTimeStamp element, if included (excluding any parent's namespaces),<br/>
+        /// Includes the SigAndRefs into xdoc, the canonicalized SingatureValue element (with the namespaces in scope),<br/>
+        /// the canonicalized SignatureTimeStamp element, if included (with the namespaces in scope),<br/>
         /// the canonicalized CompleteCertificateRefs element and the canonicalized Complete Revocation Refs element.<br/>
         /// IMPORTANT: What is added is the Unsigned Sign and Refs Properties, not the Unsigned Properties.<br/>
         /// Finally adds Sign and Refs element including the timestamp. (Step 4.3.3 Unsigned Properties)
@@ -273,15 +273,14 @@ namespace IxriLia
             SigValue = (XmlElement)xdoc.GetElementsByTagName("SignatureTimeStamp", Constants.s_XMLNS_ETSI_01903_v1_3_2)[0];
             if (SigValue != null)
             {
-                var SigValueStr = "<SignatureTimeStamp Id=\"SignatureTimeStamp\" xmlns=\"http://uri.etsi.org/01903/v1.3.2#\"";
+                var SigValueStr = "<xd:SignatureTimeStamp xmlns=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xd=\"http://uri.etsi.org/01903/v1.3.2#\"";
                 for (var i = 0; i < knst.Count; i++)
                 {
                     SigValueStr += knst[i];
                 }
-                // Only the first child (CanonicalizationMethod) is carried over, and the Id
-                // attribute is fixed text, so this fragment does not copy the document's element
-                // exactly.
-                SigValueStr += ">" + SigValue.ChildNodes[0].OuterXml + "</SignatureTimeStamp>";
+                // The fragment repeats the element's name, its children and the namespaces in scope
+                // where it stands: the Signature's default namespace and the xd prefix.
+                SigValueStr += ">" + SigValue.InnerXml + "</xd:SignatureTimeStamp>";
 
                 doc_aux.LoadXml(SigValueStr);
 
@@ -297,12 +296,12 @@ namespace IxriLia
             SigValue = (XmlElement)xdoc.GetElementsByTagName("CompleteCertificateRefs", Constants.s_XMLNS_ETSI_01903_v1_3_2)[0];
             if (SigValue != null)
             {
-                var SigValueStr = "<CompleteCertificateRefs Id=\"CompleteCertificationRefs\" xmlns=\"http://uri.etsi.org/01903/v1.3.2#\"";
+                var SigValueStr = "<xd:CompleteCertificateRefs xmlns=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xd=\"http://uri.etsi.org/01903/v1.3.2#\"";
                 for (var i = 0; i < knst.Count; i++)
                 {
                     SigValueStr += knst[i];
                 }
-                SigValueStr += ">" + SigValue.ChildNodes[0].OuterXml + "</CompleteCertificateRefs>";
+                SigValueStr += ">" + SigValue.ChildNodes[0].OuterXml + "</xd:CompleteCertificateRefs>";
 
                 doc_aux.LoadXml(SigValueStr);
 
@@ -318,14 +317,12 @@ namespace IxriLia
             SigValue = (XmlElement)xdoc.GetElementsByTagName("CompleteRevocationRefs", Constants.s_XMLNS_ETSI_01903_v1_3_2)[0];
             if (SigValue != null)
             {
-                var SigValueStr = "<CompleteRevocationRefs Id=\"CompleteRevocationRefs\" xmlns=\"http://uri.etsi.org/01903/v1.3.2#\"";
+                var SigValueStr = "<xd:CompleteRevocationRefs xmlns=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xd=\"http://uri.etsi.org/01903/v1.3.2#\"";
                 for (var i = 0; i < knst.Count; i++)
                 {
                     SigValueStr += knst[i];
                 }
-                // Unlike the two sections above, this one takes the whole InnerXml rather than
-                // only the first child.
-                SigValueStr += ">" + SigValue.InnerXml + "</CompleteRevocationRefs>";
+                SigValueStr += ">" + SigValue.InnerXml + "</xd:CompleteRevocationRefs>";
 
                 doc_aux.LoadXml(SigValueStr);
                 transformAux.LoadInput(doc_aux);
@@ -339,9 +336,10 @@ namespace IxriLia
             // All
             SigandRefs = Canon_SV + Canon_TS + Canon_CCRefs + Canon_CRLrefs;
 
-            var encoder = new ASCIIEncoding();
-            // The hash is SHA-1 over ASCII bytes. The hashAlgURI parameter does not take part.
-            var hash = SHA1.Create().ComputeHash(encoder.GetBytes(SigandRefs));
+            var encoder = new UTF8Encoding();
+            // The hash is SHA-256 over the UTF-8 bytes that C14N gives. The hashAlgURI parameter
+            // does not take part.
+            var hash = SHA256.Create().ComputeHash(encoder.GetBytes(SigandRefs));
             var timestampRes = Timestamp.GetResponse(hash, tsaUrl);
 
             var NameTable = new NameTable();
@@ -497,7 +495,7 @@ namespace IxriLia
 
             var issuerSerial = doc.CreateElement("xd", "IssuerSerial", Constants.s_XMLNS_ETSI_01903_v1_3_2);
             XmlElement X509IssuerName = doc.CreateElement("X509IssuerName", Constants.s_XMLNS_XmlSignature);
-            X509IssuerName.InnerXml = xcer.Issuer;
+            X509IssuerName.InnerText = xcer.Issuer;
             issuerSerial.AppendChild(X509IssuerName);
 
             var x509Data = new KeyInfoX509Data(xcer);

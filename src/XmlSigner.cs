@@ -211,6 +211,13 @@ namespace IxriLia
                 PreserveWhitespace = false
             };
             outputXmlDocument.LoadXml(signedXml.GetXml().OuterXml);
+            // The Xades steps canonicalize parts of the Signature, so it carries the prefixed
+            // namespaces that it inherits from the document's root element.
+            foreach (XmlAttribute attribute in xmlDoc.DocumentElement.Attributes)
+            {
+                if (attribute.Prefix == "xmlns")
+                    outputXmlDocument.DocumentElement.SetAttribute(attribute.Name, attribute.Value);
+            }
 
 
             if (sigContext.SigLevel >= SigLevel.Xadess)
@@ -358,18 +365,13 @@ namespace IxriLia
 
             if (signInfo != null)
             {
-                var newXmlDoc = new XmlDocument
-                {
-                    PreserveWhitespace = sigContext.PreserveWhitespace
-                };
-                newXmlDoc.LoadXml(signInfo.OuterXml);
-
                 var t = new XmlDsigC14NTransform
                 {
                     Algorithm = "http://www.w3.org/TR/2001/REC-xml-c14n-20010315"
                 };
 
-                t.LoadInput(newXmlDoc);
+                // SignedInfo as it stands in the document, with the namespaces that it inherits there
+                t.LoadInput(signInfo.SelectNodes("descendant-or-self::node()|descendant-or-self::*/@*"));
 
                 // ReSharper disable once PossibleNullReferenceException
                 var hashAlg =  (HashAlgorithm)CryptoConfig.CreateFromName(sigContext.DigestAlg.ToString());
@@ -745,7 +747,7 @@ namespace IxriLia
                 var signedSignaturePropertiesNode = xmlDoc.CreateElement("SignedSignatureProperties",
                     "http://www.w3.org/2009/09/xmldsig#");
                 var signingTimeNode = xmlDoc.CreateElement("SigningTime", "http://www.w3.org/2009/09/xmldsig#");
-                signingTimeNode.InnerText = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
+                signingTimeNode.InnerText = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
                 signedSignaturePropertiesNode.AppendChild(signingTimeNode);
                 xmlDoc.DocumentElement!.AppendChild(signedSignaturePropertiesNode);
             }

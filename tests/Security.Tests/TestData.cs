@@ -26,7 +26,7 @@ namespace Security.Tests
         public static X509Certificate2 Ca() => new X509Certificate2(PathOf("ca.cer"));
 
         public static byte[] Invoice() =>
-            Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<Invoice>\n  <Number>42</Number>\n  <Customer>ACME</Customer>\n</Invoice>");
+            Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<Invoice xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">\n  <Number>42</Number>\n  <Customer>ACME</Customer>\n</Invoice>");
 
         public static XmlDocument Load(byte[] xml, Encoding encoding = null)
         {

@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
+using System.Security.Cryptography.Xml;
 using System.Xml;
 using IxriLia;
 using Org.BouncyCastle.Cms;
@@ -31,13 +31,13 @@ namespace Security.Tests
     {
         private readonly XmlSigner _signer = new XmlSigner();
 
-        private (XmlDocument Doc, XmlNamespaceManager Ns) Sign(SigLevel level, X509Certificate2 cert = null)
+        private (XmlDocument Doc, XmlNamespaceManager Ns) Sign(SigLevel level, X509Certificate2 cert = null, X509Certificate2 ca = null)
         {
             cert = cert ?? TestData.Signer();
             var ctx = new XML_SIG_CONTEXT
             {
                 Xml = TestData.Invoice(), DigestAlg = RenvoLix.SHA256, SigLevel = level, SignCertificate = cert,
-                CertData = new CERT_DATA { SignCert = cert, CertChain = new X509Certificate2Collection(TestData.Ca()) }
+                CertData = new CERT_DATA { SignCert = cert, CertChain = new X509Certificate2Collection(ca ?? TestData.Ca()) }
             };
             Assert.Equal(NorvoVex.OK, _signer.SignDirect(ctx, cert.PrivateKey));
             var (result, verification) = _signer.VerifySignature(new XML_SIG_CONTEXT { Xml = ctx.Xml });
@@ -60,6 +60,26 @@ namespace Security.Tests
             return token;
         }
 
+        /// <summary>The inclusive C14N of an element where it stands in the signed document.</summary>
+        private static byte[] Canonical(XmlDocument doc, XmlNamespaceManager ns, string xpath)
+        {
+            var transform = new XmlDsigC14NTransform();
+            transform.LoadInput(doc.SelectSingleNode(xpath, ns).SelectNodes("descendant-or-self::node()|descendant-or-self::*/@*"));
+            using (var output = new MemoryStream())
+            {
+                ((Stream)transform.GetOutput()).CopyTo(output);
+                return output.ToArray();
+            }
+        }
+
+        private static void AssertSigAndRefsStamped(XmlDocument doc, XmlNamespaceManager ns)
+        {
+            var stamped = new[] { "//ds:SignatureValue", "//xd:SignatureTimeStamp", "//xd:CompleteCertificateRefs", "//xd:CompleteRevocationRefs" }
+                .SelectMany(xpath => Canonical(doc, ns, xpath)).ToArray();
+            Assert.Equal(SHA256.Create().ComputeHash(stamped),
+                Token(doc, ns, "SigAndRefsTimeStamp").TimeStampInfo.GetMessageImprintDigest());
+        }
+
         [Fact]
         public void Xades_SignsSignedPropertiesWithTheCallersKey()
         {
@@ -80,8 +100,7 @@ namespace Security.Tests
         {
             var (doc, ns) = Sign(SigLevel.Xadess);
 
-            var signatureValue = doc.SelectSingleNode("//ds:SignatureValue", ns).OuterXml;
-            var stamped = SHA1.Create().ComputeHash(Encoding.ASCII.GetBytes(signatureValue));
+            var stamped = SHA256.Create().ComputeHash(Canonical(doc, ns, "//ds:SignatureValue"));
             Assert.Equal(stamped, Token(doc, ns, "SignatureTimeStamp").TimeStampInfo.GetMessageImprintDigest());
         }
 
@@ -111,9 +130,22 @@ namespace Security.Tests
         {
             var (doc, ns) = Sign(SigLevel.Xadesa);
 
-            var sigAndRefs = Token(doc, ns, "SigAndRefsTimeStamp").TimeStampInfo.GetMessageImprintDigest();
-            Assert.Equal(20, sigAndRefs.Length);
-            Assert.NotEqual(Token(doc, ns, "SignatureTimeStamp").TimeStampInfo.GetMessageImprintDigest(), sigAndRefs);
+            AssertSigAndRefsStamped(doc, ns);
+        }
+
+        [Fact]
+        public void Xadesa_KeepsNamesWithMarkupAndHebrewLetters()
+        {
+            var cert = new X509Certificate2(TestData.PathOf("amp.p12"), "test", X509KeyStorageFlags.Exportable);
+            var ca = new X509Certificate2(TestData.PathOf("ampca.cer"));
+            using (new StandInServer(18933, TestData.PathOf("amp.crl")))
+            {
+                var (doc, ns) = Sign(SigLevel.Xadesa, cert, ca);
+
+                Assert.Equal(new[] { cert.Issuer, ca.Issuer, cert.Issuer }, Texts(doc, ns, "//ds:X509IssuerName"));
+                Assert.StartsWith("CN=R&D", doc.SelectSingleNode("//xd:CRLIdentifier/xd:Issuer", ns).InnerText);
+                AssertSigAndRefsStamped(doc, ns);
+            }
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -158,11 +159,14 @@ namespace Security.Tests
                 SignCertificate = _cert
             };
             byte[] signedHash = null;
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");   // dates with dots, not slashes
 
             var result = _signer.SignForeclosure(ctx, hash => new SignHashResult
             {
                 Result = NorvoVex.OK, SignedHash = signedHash = SignHash(_cert, hash, RenvoLix.SHA256)
             }, out var output);
+            CultureInfo.CurrentCulture = culture;
 
             Assert.Equal(NorvoVex.OK, result);
             Assert.Equal(256, signedHash.Length);

@@ -161,12 +161,19 @@ namespace Security.Tests
             byte[] signedHash = null;
             var culture = CultureInfo.CurrentCulture;
             CultureInfo.CurrentCulture = new CultureInfo("de-DE");   // dates with dots, not slashes
-
-            var result = _signer.SignForeclosure(ctx, hash => new SignHashResult
+            NorvoVex result;
+            byte[] output;
+            try
             {
-                Result = NorvoVex.OK, SignedHash = signedHash = SignHash(_cert, hash, RenvoLix.SHA256)
-            }, out var output);
-            CultureInfo.CurrentCulture = culture;
+                result = _signer.SignForeclosure(ctx, hash => new SignHashResult
+                {
+                    Result = NorvoVex.OK, SignedHash = signedHash = SignHash(_cert, hash, RenvoLix.SHA256)
+                }, out output);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             Assert.Equal(NorvoVex.OK, result);
             Assert.Equal(256, signedHash.Length);

@@ -51,9 +51,6 @@ namespace IxriLia
             // UnsignedProperties element. CreateQualifiedPropertiesObject always emits one.
             var UnsignedPropertiesNode = xdoc.SelectSingleNode("//xd:UnsignedProperties", namespaceManager);
 
-            var qualifyingSignaturePropertiesNamespaceManager = new XmlNamespaceManager(xdoc.NameTable);
-            qualifyingSignaturePropertiesNamespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
-
             var unsignedSignatureProperties = xdoc.CreateElement("xd", "UnsignedSignatureProperties", Constants.s_XMLNS_ETSI_01903_v1_3_2);
             // A new UnsignedSignatureProperties element is created on every call, so calling this
             // twice gives two siblings. Later lookups use SelectSingleNode, which only ever picks
@@ -91,9 +88,6 @@ namespace IxriLia
             // Requires AddTimestamp to have run, or this lookup returns null and the AppendChild
             // below throws.
             var unsignedSignaturePropertiesNode = xdoc.SelectSingleNode("//xd:UnsignedSignatureProperties", namespaceManager);
-
-            var qualifyingSignaturePropertiesNamespaceManager = new XmlNamespaceManager(xdoc.NameTable);
-            qualifyingSignaturePropertiesNamespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
 
             var completeCertificateRefs = xdoc.CreateElement("xd", "CompleteCertificateRefs", Constants.s_XMLNS_ETSI_01903_v1_3_2);
             unsignedSignaturePropertiesNode.AppendChild(completeCertificateRefs);
@@ -138,15 +132,14 @@ namespace IxriLia
                 issuerSerial.AppendChild(X509IssuerName);
                 X509IssuerName.InnerText = certificate.Issuer;
 
-                var x509Data = new KeyInfoX509Data((X509Certificate)certificate);
-                var issuerName = certificate.Issuer;
-                x509Data.AddIssuerSerial(issuerName, certificate.GetSerialNumberString());
+                var x509Data = new KeyInfoX509Data(certificate);
+                x509Data.AddIssuerSerial(certificate.Issuer, certificate.GetSerialNumberString());
 
                 var X509SerialNumber = xdoc.CreateElement("X509SerialNumber", "http://www.w3.org/2000/09/xmldsig#");
                 issuerSerial.AppendChild(X509SerialNumber);
                 // X509SerialNumber gets the serial string that the KeyInfoX509Data entry holds:
                 // AddIssuerSerial turns the hexadecimal GetSerialNumberString into a decimal integer.
-                X509SerialNumber.InnerXml = ((X509IssuerSerial)(x509Data.IssuerSerials[0])).SerialNumber;
+                X509SerialNumber.InnerXml = ((X509IssuerSerial)x509Data.IssuerSerials[0]).SerialNumber;
             }
         }
 
@@ -167,9 +160,6 @@ namespace IxriLia
             namespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
 
             var unsignedSignaturePropertiesNode = xdoc.SelectSingleNode("//xd:UnsignedSignatureProperties", namespaceManager);
-
-            var qualifyingSignaturePropertiesNamespaceManager = new XmlNamespaceManager(xdoc.NameTable);
-            qualifyingSignaturePropertiesNamespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
 
             var completeRevocationRefs = xdoc.CreateElement("xd", "CompleteRevocationRefs", Constants.s_XMLNS_ETSI_01903_v1_3_2);
             unsignedSignaturePropertiesNode.AppendChild(completeRevocationRefs);
@@ -352,9 +342,6 @@ namespace IxriLia
             // exist.
             var UnsignedPropertiesNode = xdoc.SelectSingleNode("//xd:UnsignedSignatureProperties", namespaceManager);
 
-            var qualifyingSignaturePropertiesNamespaceManager = new XmlNamespaceManager(xdoc.NameTable);
-            qualifyingSignaturePropertiesNamespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
-
             var sigAndRefsTimeStamp = xdoc.CreateElement("xd", "SigAndRefsTimeStamp", Constants.s_XMLNS_ETSI_01903_v1_3_2);
             UnsignedPropertiesNode.AppendChild(sigAndRefsTimeStamp);
 
@@ -393,9 +380,6 @@ namespace IxriLia
             namespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
 
             var UnsignedPropertiesNode = xdoc.SelectSingleNode("//xd:UnsignedSignatureProperties", namespaceManager);
-            var qualifyingSignaturePropertiesNamespaceManager = new XmlNamespaceManager(xdoc.NameTable);
-            qualifyingSignaturePropertiesNamespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
-
             var completeCertificateRefsNode = xdoc.SelectSingleNode("//xd:CompleteCertificateRefs", namespaceManager);
             var certificateValues = xdoc.CreateElement("xd", "CertificateValues", Constants.s_XMLNS_ETSI_01903_v1_3_2);
 
@@ -454,8 +438,6 @@ namespace IxriLia
         public static DataObject CreateQualifiedPropertiesObject(X509Certificate2 xcer, RenvoLix digestAlg)
         {
             var doc = new XmlDocument();
-            var namespaceManager = new XmlNamespaceManager(doc.NameTable);
-            namespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
 
             // Creating QualifyingProperties
             XmlElement qualifyingProperties = doc.CreateElement("xd", "QualifyingProperties", Constants.s_XMLNS_ETSI_01903_v1_3_2);
@@ -499,11 +481,10 @@ namespace IxriLia
             issuerSerial.AppendChild(X509IssuerName);
 
             var x509Data = new KeyInfoX509Data(xcer);
-            var issuerName = xcer.Issuer;
-            x509Data.AddIssuerSerial(issuerName, xcer.GetSerialNumberString());
+            x509Data.AddIssuerSerial(xcer.Issuer, xcer.GetSerialNumberString());
 
             XmlElement X509SerialNumber = doc.CreateElement("X509SerialNumber", Constants.s_XMLNS_XmlSignature);
-            X509SerialNumber.InnerXml = ((X509IssuerSerial)(x509Data.IssuerSerials[0])).SerialNumber;
+            X509SerialNumber.InnerXml = ((X509IssuerSerial)x509Data.IssuerSerials[0]).SerialNumber;
             issuerSerial.AppendChild(X509SerialNumber);
 
             cert.AppendChild(issuerSerial);

@@ -30,8 +30,7 @@ namespace IxriLia
         /// </summary>
         public void AddTimestamp(string url, XmlDocument xdoc)
         {
-            var NameTable = new NameTable();
-            var namespaceManager = new XmlNamespaceManager(NameTable);
+            var namespaceManager = new XmlNamespaceManager(new NameTable());
 
             namespaceManager.AddNamespace("ns", Constants.s_XMLNS_XmlSignature);
             namespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
@@ -49,13 +48,13 @@ namespace IxriLia
 
             // Throws a NullReferenceException further down if the document has no
             // UnsignedProperties element. CreateQualifiedPropertiesObject always emits one.
-            var UnsignedPropertiesNode = xdoc.SelectSingleNode("//xd:UnsignedProperties", namespaceManager);
+            var unsignedPropertiesNode = xdoc.SelectSingleNode("//xd:UnsignedProperties", namespaceManager);
 
             var unsignedSignatureProperties = xdoc.CreateElement("xd", "UnsignedSignatureProperties", Constants.s_XMLNS_ETSI_01903_v1_3_2);
             // A new UnsignedSignatureProperties element is created on every call, so calling this
             // twice gives two siblings. Later lookups use SelectSingleNode, which only ever picks
             // the first one.
-            UnsignedPropertiesNode.AppendChild(unsignedSignatureProperties);
+            unsignedPropertiesNode.AppendChild(unsignedSignatureProperties);
 
             var signatureTimestamp = xdoc.CreateElement("xd", "SignatureTimeStamp", Constants.s_XMLNS_ETSI_01903_v1_3_2);
 
@@ -79,8 +78,7 @@ namespace IxriLia
         /// </summary>
         public void AddCompleteCertificateRefs(XmlDocument xdoc, CERT_DATA certData, RenvoLix digestAlg)
         {
-            var NameTable = new NameTable();
-            var namespaceManager = new XmlNamespaceManager(NameTable);
+            var namespaceManager = new XmlNamespaceManager(new NameTable());
 
             namespaceManager.AddNamespace("ns", Constants.s_XMLNS_XmlSignature);
             namespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
@@ -105,7 +103,7 @@ namespace IxriLia
             // follow the chain order first and end with the signer.
             chainCertificates.Add(Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(certData.SignCert));
 
-            foreach (Org.BouncyCastle.X509.X509Certificate certs in chainCertificates)
+            foreach (Org.BouncyCastle.X509.X509Certificate chainCertificate in chainCertificates)
             {
                 var cert = xdoc.CreateElement("xd", "Cert", Constants.s_XMLNS_ETSI_01903_v1_3_2);
                 CertRefs.AppendChild(cert);
@@ -120,7 +118,7 @@ namespace IxriLia
                 var DigestValue = xdoc.CreateElement("DigestValue", "http://www.w3.org/2000/09/xmldsig#");
                 certDigest.AppendChild(DigestValue);
 
-                var certificate = new X509Certificate2(Org.BouncyCastle.Security.DotNetUtilities.ToX509Certificate(certs));
+                var certificate = new X509Certificate2(Org.BouncyCastle.Security.DotNetUtilities.ToX509Certificate(chainCertificate));
                 // digestAlg must be user provided
                 var hash = (HashAlgorithm)CryptoConfig.CreateFromName(digestAlg.ToString());
                 DigestValue.InnerXml = Convert.ToBase64String(hash.ComputeHash(certificate.RawData));
@@ -153,8 +151,7 @@ namespace IxriLia
             // passes the signing certificate, so both methods should see the same CRL set.
             var chainCrl = chain.GetCRLs(Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(xcer));
 
-            var namespaceManagerTable = new NameTable();
-            var namespaceManager = new XmlNamespaceManager(namespaceManagerTable);
+            var namespaceManager = new XmlNamespaceManager(new NameTable());
 
             namespaceManager.AddNamespace("ns", Constants.s_XMLNS_XmlSignature);
             namespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
@@ -221,7 +218,7 @@ namespace IxriLia
             // Holds the prefixed xmlns declarations of the root element, excluding the default
             // namespace. These are re-declared on each rebuilt fragment so canonicalization sees
             // the inherited namespaces. They are sorted so the attribute order is stable.
-            var knst = new List<string>();
+            var rootNamespaces = new List<string>();
 
             var doc_aux = new XmlDocument();
             var transformAux = new XmlDsigC14NTransform();
@@ -231,25 +228,25 @@ namespace IxriLia
             {
                 if (!xdoc.DocumentElement.Attributes[i].Name.Equals("xmlns") && xdoc.DocumentElement.Attributes[i].Name.Contains("xmlns"))
                 {
-                    knst.Add(" " + xdoc.DocumentElement.Attributes[i].Name + "=\"" + xdoc.DocumentElement.Attributes[i].Value + "\"");
+                    rootNamespaces.Add(" " + xdoc.DocumentElement.Attributes[i].Name + "=\"" + xdoc.DocumentElement.Attributes[i].Value + "\"");
                 }
             }
-            knst.Sort();
+            rootNamespaces.Sort();
 
             // c14n(Signature.SignatureValue)
-            var SigValue = (XmlElement)xdoc.GetElementsByTagName("SignatureValue", Constants.s_XMLNS_XmlSignature)[0];
-            if (SigValue != null)
+            var element = (XmlElement)xdoc.GetElementsByTagName("SignatureValue", Constants.s_XMLNS_XmlSignature)[0];
+            if (element != null)
             {
-                var SigValueStr = "<SignatureValue xmlns=\"http://www.w3.org/2000/09/xmldsig#\"";
-                for (var i = 0; i < knst.Count; i++)
+                var fragment = "<SignatureValue xmlns=\"http://www.w3.org/2000/09/xmldsig#\"";
+                for (var i = 0; i < rootNamespaces.Count; i++)
                 {
-                    SigValueStr += knst[i];
+                    fragment += rootNamespaces[i];
                 }
                 // Only the first child's text is kept, so the SignatureValue's own attributes,
                 // such as an Id, are dropped from the canonical form.
-                SigValueStr += ">" + SigValue.ChildNodes[0].Value + "</SignatureValue>";
+                fragment += ">" + element.ChildNodes[0].Value + "</SignatureValue>";
 
-                doc_aux.LoadXml(SigValueStr);
+                doc_aux.LoadXml(fragment);
 
                 transformAux.LoadInput(doc_aux);
                 var s = (Stream)transformAux.GetOutput();
@@ -260,19 +257,19 @@ namespace IxriLia
             }
 
             // c14n(Signature.[...].UnsignedProperties.UnsignedSignatureProperties.SignatureTimeStamp)
-            SigValue = (XmlElement)xdoc.GetElementsByTagName("SignatureTimeStamp", Constants.s_XMLNS_ETSI_01903_v1_3_2)[0];
-            if (SigValue != null)
+            element = (XmlElement)xdoc.GetElementsByTagName("SignatureTimeStamp", Constants.s_XMLNS_ETSI_01903_v1_3_2)[0];
+            if (element != null)
             {
-                var SigValueStr = "<xd:SignatureTimeStamp xmlns=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xd=\"http://uri.etsi.org/01903/v1.3.2#\"";
-                for (var i = 0; i < knst.Count; i++)
+                var fragment = "<xd:SignatureTimeStamp xmlns=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xd=\"http://uri.etsi.org/01903/v1.3.2#\"";
+                for (var i = 0; i < rootNamespaces.Count; i++)
                 {
-                    SigValueStr += knst[i];
+                    fragment += rootNamespaces[i];
                 }
                 // The fragment repeats the element's name, its children and the namespaces in scope
                 // where it stands: the Signature's default namespace and the xd prefix.
-                SigValueStr += ">" + SigValue.InnerXml + "</xd:SignatureTimeStamp>";
+                fragment += ">" + element.InnerXml + "</xd:SignatureTimeStamp>";
 
-                doc_aux.LoadXml(SigValueStr);
+                doc_aux.LoadXml(fragment);
 
                 transformAux.LoadInput(doc_aux);
                 var s = (Stream)transformAux.GetOutput();
@@ -283,17 +280,17 @@ namespace IxriLia
             }
 
             // c14n(Signature.[...].UnsignedProperties.UnsignedSignatureProperties.CompleteCertificateRefs)
-            SigValue = (XmlElement)xdoc.GetElementsByTagName("CompleteCertificateRefs", Constants.s_XMLNS_ETSI_01903_v1_3_2)[0];
-            if (SigValue != null)
+            element = (XmlElement)xdoc.GetElementsByTagName("CompleteCertificateRefs", Constants.s_XMLNS_ETSI_01903_v1_3_2)[0];
+            if (element != null)
             {
-                var SigValueStr = "<xd:CompleteCertificateRefs xmlns=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xd=\"http://uri.etsi.org/01903/v1.3.2#\"";
-                for (var i = 0; i < knst.Count; i++)
+                var fragment = "<xd:CompleteCertificateRefs xmlns=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xd=\"http://uri.etsi.org/01903/v1.3.2#\"";
+                for (var i = 0; i < rootNamespaces.Count; i++)
                 {
-                    SigValueStr += knst[i];
+                    fragment += rootNamespaces[i];
                 }
-                SigValueStr += ">" + SigValue.ChildNodes[0].OuterXml + "</xd:CompleteCertificateRefs>";
+                fragment += ">" + element.ChildNodes[0].OuterXml + "</xd:CompleteCertificateRefs>";
 
-                doc_aux.LoadXml(SigValueStr);
+                doc_aux.LoadXml(fragment);
 
                 transformAux.LoadInput(doc_aux);
                 var s = (Stream)transformAux.GetOutput();
@@ -304,17 +301,17 @@ namespace IxriLia
             }
 
             // c14n(Signature.[...].UnsignedProperties.UnsignedSignatureProperties.CompleteRevocationRefs)
-            SigValue = (XmlElement)xdoc.GetElementsByTagName("CompleteRevocationRefs", Constants.s_XMLNS_ETSI_01903_v1_3_2)[0];
-            if (SigValue != null)
+            element = (XmlElement)xdoc.GetElementsByTagName("CompleteRevocationRefs", Constants.s_XMLNS_ETSI_01903_v1_3_2)[0];
+            if (element != null)
             {
-                var SigValueStr = "<xd:CompleteRevocationRefs xmlns=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xd=\"http://uri.etsi.org/01903/v1.3.2#\"";
-                for (var i = 0; i < knst.Count; i++)
+                var fragment = "<xd:CompleteRevocationRefs xmlns=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xd=\"http://uri.etsi.org/01903/v1.3.2#\"";
+                for (var i = 0; i < rootNamespaces.Count; i++)
                 {
-                    SigValueStr += knst[i];
+                    fragment += rootNamespaces[i];
                 }
-                SigValueStr += ">" + SigValue.InnerXml + "</xd:CompleteRevocationRefs>";
+                fragment += ">" + element.InnerXml + "</xd:CompleteRevocationRefs>";
 
-                doc_aux.LoadXml(SigValueStr);
+                doc_aux.LoadXml(fragment);
                 transformAux.LoadInput(doc_aux);
                 var s = (Stream)transformAux.GetOutput();
                 using (var sr = new StreamReader(s))
@@ -332,18 +329,16 @@ namespace IxriLia
             var hash = SHA256.Create().ComputeHash(encoder.GetBytes(SigandRefs));
             var timestampRes = Timestamp.GetResponse(hash, tsaUrl);
 
-            var NameTable = new NameTable();
-            var namespaceManager = new XmlNamespaceManager(NameTable);
+            var namespaceManager = new XmlNamespaceManager(new NameTable());
 
             namespaceManager.AddNamespace("ns", Constants.s_XMLNS_XmlSignature);
             namespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
 
-            // Despite its name, this variable holds UnsignedSignatureProperties. It must already
-            // exist.
-            var UnsignedPropertiesNode = xdoc.SelectSingleNode("//xd:UnsignedSignatureProperties", namespaceManager);
+            // UnsignedSignatureProperties must already exist.
+            var unsignedSignaturePropertiesNode = xdoc.SelectSingleNode("//xd:UnsignedSignatureProperties", namespaceManager);
 
             var sigAndRefsTimeStamp = xdoc.CreateElement("xd", "SigAndRefsTimeStamp", Constants.s_XMLNS_ETSI_01903_v1_3_2);
-            UnsignedPropertiesNode.AppendChild(sigAndRefsTimeStamp);
+            unsignedSignaturePropertiesNode.AppendChild(sigAndRefsTimeStamp);
 
             XmlElement canonicalizationMethod = xdoc.CreateElement("CanonicalizationMethod", Constants.s_XMLNS_XmlSignature);
             sigAndRefsTimeStamp.AppendChild(canonicalizationMethod);
@@ -373,32 +368,31 @@ namespace IxriLia
             var chain = new ChainAndCrl(_logger);
             var chainCrl = chain.GetCRLs(Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(certData.SignCert));
 
-            var NameTable = new NameTable();
-            var namespaceManager = new XmlNamespaceManager(NameTable);
+            var namespaceManager = new XmlNamespaceManager(new NameTable());
 
             namespaceManager.AddNamespace("ns", Constants.s_XMLNS_XmlSignature);
             namespaceManager.AddNamespace("xd", Constants.s_XMLNS_ETSI_01903_v1_3_2);
 
-            var UnsignedPropertiesNode = xdoc.SelectSingleNode("//xd:UnsignedSignatureProperties", namespaceManager);
+            var unsignedSignaturePropertiesNode = xdoc.SelectSingleNode("//xd:UnsignedSignatureProperties", namespaceManager);
             var completeCertificateRefsNode = xdoc.SelectSingleNode("//xd:CompleteCertificateRefs", namespaceManager);
             var certificateValues = xdoc.CreateElement("xd", "CertificateValues", Constants.s_XMLNS_ETSI_01903_v1_3_2);
 
             // Add Certificate Values
-            UnsignedPropertiesNode.InsertAfter(certificateValues, completeCertificateRefsNode);
+            unsignedSignaturePropertiesNode.InsertAfter(certificateValues, completeCertificateRefsNode);
 
-            foreach (Org.BouncyCastle.X509.X509Certificate certs in chainCertificates)
+            foreach (Org.BouncyCastle.X509.X509Certificate chainCertificate in chainCertificates)
             {
                 var encapsulatedX509Certificate = xdoc.CreateElement("xd", "EncapsulatedX509Certificate", Constants.s_XMLNS_ETSI_01903_v1_3_2);
                 certificateValues.AppendChild(encapsulatedX509Certificate);
                 // Cert
-                encapsulatedX509Certificate.InnerXml = Convert.ToBase64String(certs.GetEncoded());
+                encapsulatedX509Certificate.InnerXml = Convert.ToBase64String(chainCertificate.GetEncoded());
             }
 
             // Add Revcation Values
             var completeRevocationRefsNode = xdoc.SelectSingleNode("//xd:CompleteRevocationRefs", namespaceManager);
             var revocationValues = xdoc.CreateElement("xd", "RevocationValues", Constants.s_XMLNS_ETSI_01903_v1_3_2);
 
-            UnsignedPropertiesNode.InsertAfter(revocationValues, completeRevocationRefsNode);
+            unsignedSignaturePropertiesNode.InsertAfter(revocationValues, completeRevocationRefsNode);
 
             var cRLValues = xdoc.CreateElement("xd", "CRLValues", Constants.s_XMLNS_ETSI_01903_v1_3_2);
             revocationValues.AppendChild(cRLValues);

@@ -59,7 +59,7 @@ namespace IxriLia
             var signatureTimestamp = xdoc.CreateElement("xd", "SignatureTimeStamp", Constants.s_XMLNS_ETSI_01903_v1_3_2);
 
             XmlElement canonicalizationMethod = xdoc.CreateElement("CanonicalizationMethod", Constants.s_XMLNS_XmlSignature);
-            canonicalizationMethod.SetAttribute("Algorithm", "http://www.w3.org/TR/2001/REC-xml-c14n-20010315");
+            canonicalizationMethod.SetAttribute("Algorithm", Namespaces.canonicC14N_URI);
             signatureTimestamp.AppendChild(canonicalizationMethod);
 
             var encapsulatedTimeStamp = xdoc.CreateElement("xd", "EncapsulatedTimeStamp", Constants.s_XMLNS_ETSI_01903_v1_3_2);
@@ -108,14 +108,14 @@ namespace IxriLia
                 var cert = xdoc.CreateElement("xd", "Cert", Constants.s_XMLNS_ETSI_01903_v1_3_2);
                 CertRefs.AppendChild(cert);
 
-                var certDigest = xdoc.CreateElement("xd", "CertDigest", "http://uri.etsi.org/01903/v1.3.2#");
+                var certDigest = xdoc.CreateElement("xd", "CertDigest", Constants.s_XMLNS_ETSI_01903_v1_3_2);
                 cert.AppendChild(certDigest);
 
-                var DigestMethod = xdoc.CreateElement("DigestMethod", "http://www.w3.org/2000/09/xmldsig#");
+                var DigestMethod = xdoc.CreateElement("DigestMethod", Constants.s_XMLNS_XmlSignature);
                 certDigest.AppendChild(DigestMethod);
                 DigestMethod.SetAttribute("Algorithm", Constants.s_digest2digestURI[digestAlg]);
 
-                var DigestValue = xdoc.CreateElement("DigestValue", "http://www.w3.org/2000/09/xmldsig#");
+                var DigestValue = xdoc.CreateElement("DigestValue", Constants.s_XMLNS_XmlSignature);
                 certDigest.AppendChild(DigestValue);
 
                 var certificate = new X509Certificate2(Org.BouncyCastle.Security.DotNetUtilities.ToX509Certificate(chainCertificate));
@@ -123,17 +123,17 @@ namespace IxriLia
                 var hash = (HashAlgorithm)CryptoConfig.CreateFromName(digestAlg.ToString());
                 DigestValue.InnerXml = Convert.ToBase64String(hash.ComputeHash(certificate.RawData));
 
-                var issuerSerial = xdoc.CreateElement("xd", "IssuerSerial", "http://uri.etsi.org/01903/v1.3.2#");
+                var issuerSerial = xdoc.CreateElement("xd", "IssuerSerial", Constants.s_XMLNS_ETSI_01903_v1_3_2);
                 cert.AppendChild(issuerSerial);
 
-                var X509IssuerName = xdoc.CreateElement("X509IssuerName", "http://www.w3.org/2000/09/xmldsig#");
+                var X509IssuerName = xdoc.CreateElement("X509IssuerName", Constants.s_XMLNS_XmlSignature);
                 issuerSerial.AppendChild(X509IssuerName);
                 X509IssuerName.InnerText = certificate.Issuer;
 
                 var x509Data = new KeyInfoX509Data(certificate);
                 x509Data.AddIssuerSerial(certificate.Issuer, certificate.GetSerialNumberString());
 
-                var X509SerialNumber = xdoc.CreateElement("X509SerialNumber", "http://www.w3.org/2000/09/xmldsig#");
+                var X509SerialNumber = xdoc.CreateElement("X509SerialNumber", Constants.s_XMLNS_XmlSignature);
                 issuerSerial.AppendChild(X509SerialNumber);
                 // X509SerialNumber gets the serial string that the KeyInfoX509Data entry holds:
                 // AddIssuerSerial turns the hexadecimal GetSerialNumberString into a decimal integer.
@@ -172,11 +172,11 @@ namespace IxriLia
                 var DigestAlgAndValue = xdoc.CreateElement("xd", "DigestAlgAndValue", Constants.s_XMLNS_ETSI_01903_v1_3_2);
                 CRLRef.AppendChild(DigestAlgAndValue);
 
-                var DigestMethod = xdoc.CreateElement("DigestMethod", "http://www.w3.org/2000/09/xmldsig#");
+                var DigestMethod = xdoc.CreateElement("DigestMethod", Constants.s_XMLNS_XmlSignature);
                 DigestAlgAndValue.AppendChild(DigestMethod);
                 DigestMethod.SetAttribute("Algorithm", Constants.s_digest2digestURI[digestAlg]);
 
-                var DigestValue = xdoc.CreateElement("DigestValue", "http://www.w3.org/2000/09/xmldsig#");
+                var DigestValue = xdoc.CreateElement("DigestValue", Constants.s_XMLNS_XmlSignature);
                 DigestAlgAndValue.AppendChild(DigestValue);
 
                 // digestAlg must be user provided
@@ -342,7 +342,7 @@ namespace IxriLia
 
             XmlElement canonicalizationMethod = xdoc.CreateElement("CanonicalizationMethod", Constants.s_XMLNS_XmlSignature);
             sigAndRefsTimeStamp.AppendChild(canonicalizationMethod);
-            canonicalizationMethod.SetAttribute("Algorithm", "http://www.w3.org/TR/2001/REC-xml-c14n-20010315");
+            canonicalizationMethod.SetAttribute("Algorithm", Namespaces.canonicC14N_URI);
 
             var encapsulatedTimeStamp = xdoc.CreateElement("xd", "EncapsulatedTimeStamp", Constants.s_XMLNS_ETSI_01903_v1_3_2);
             sigAndRefsTimeStamp.AppendChild(encapsulatedTimeStamp);
@@ -419,7 +419,7 @@ namespace IxriLia
         {
             var qualifyingPropertiesReference = new Reference("#idSignedPropertiesObject")
             {
-                Type = "http://uri.etsi.org/01903#SignedProperties"
+                Type = Namespaces.signedPropertiesURI
             };
 
             qualifyingPropertiesReference.AddTransform(new XmlDsigC14NTransform());
@@ -461,7 +461,7 @@ namespace IxriLia
             XmlElement DigestMethod = doc.CreateElement("DigestMethod", Constants.s_XMLNS_XmlSignature);
             DigestMethod.SetAttribute("Algorithm", Constants.s_digest2digestURI[digestAlg]);
 
-            XmlElement DigestValue = doc.CreateElement("DigestValue", "http://www.w3.org/2000/09/xmldsig#");
+            XmlElement DigestValue = doc.CreateElement("DigestValue", Constants.s_XMLNS_XmlSignature);
             var hash = (HashAlgorithm)CryptoConfig.CreateFromName(digestAlg.ToString());
             DigestValue.InnerXml = Convert.ToBase64String(hash.ComputeHash(xcer.RawData));
 

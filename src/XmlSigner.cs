@@ -191,7 +191,7 @@ namespace IxriLia
 
                 var xadesReference = new Reference("#idSignedProperties")
                 {
-                    Type = "http://uri.etsi.org/01903#SignedProperties",
+                    Type = Namespaces.signedPropertiesURI,
                     DigestMethod = digestURI
                 };
                 xadesReference.AddTransform(new XmlDsigC14NTransform());
@@ -286,7 +286,7 @@ namespace IxriLia
             };
 
             // ReSharper disable once PossibleNullReferenceException
-            reference.DigestMethod = Constants.s_digest2digestURI[sigContext.DigestAlg];
+            reference.DigestMethod = digestURI;
 
             var envelopedSignature = new XmlDsigEnvelopedSignatureTransform();
             reference.AddTransform(envelopedSignature);
@@ -367,7 +367,7 @@ namespace IxriLia
             {
                 var t = new XmlDsigC14NTransform
                 {
-                    Algorithm = "http://www.w3.org/TR/2001/REC-xml-c14n-20010315"
+                    Algorithm = Namespaces.canonicC14N_URI
                 };
 
                 // SignedInfo as it stands in the document, with the namespaces that it inherits there
@@ -769,7 +769,7 @@ namespace IxriLia
             signedXml.AddReference(reference);
 
             // Add the method of Canonicalization to the signedInfo
-            signedXml.SignedInfo.CanonicalizationMethod = "http://www.w3.org/TR/2001/REC-xml-c14n-20010315";
+            signedXml.SignedInfo.CanonicalizationMethod = Namespaces.canonicC14N_URI;
 
             // Add a new keyInfo
             var keyInfo = new KeyInfo();

@@ -100,15 +100,15 @@ namespace IxriLia
                 s_cachedCrls.Add(xcer, new List<X509Crl>());
             }
 
-            CrlClientImp c = new CrlClientImp(_logger);
-            X509CrlParser x = new X509CrlParser();
-            var udrs = c.GetCrlUrls(xcer);
-            foreach (var udr in udrs)
+            CrlClientImp crlClient = new CrlClientImp(_logger);
+            X509CrlParser crlParser = new X509CrlParser();
+            var crlUrls = crlClient.GetCrlUrls(xcer);
+            foreach (var crlUrl in crlUrls)
             {
-                var bytes = c.GetEncoded(xcer, udr);
+                var bytes = crlClient.GetEncoded(xcer, crlUrl);
                 if (bytes != null)
                 {
-                    X509Crl crl = x.ReadCrl(bytes);
+                    X509Crl crl = crlParser.ReadCrl(bytes);
                     s_cachedCrls[xcer].Add(crl);
                 }
             }
@@ -118,18 +118,10 @@ namespace IxriLia
         {
             try
             {
-
-
-                CrlClientImp c = new CrlClientImp(_logger);
-
-                X509CrlParser x = new X509CrlParser();
-
                 if (s_cachedCrls.ContainsKey(xcer))
                 {
                     foreach (var crl in s_cachedCrls[xcer])
                     {
-
-                        var nextupdate = crl.NextUpdate;
                         if (crl.NextUpdate < DateTime.Now)
                         {
                             RefreshCrlsForCert(xcer);

@@ -23,7 +23,7 @@ namespace IxriLia
 
         private static Asn1.Asn1Object GetExtensionValue(X509Certificate cert, String oid)
         {
-            byte[] bytes = ((Asn1.Asn1OctetString)cert.GetExtensionValue(new Asn1.DerObjectIdentifier(oid))).GetDerEncoded();
+            byte[] bytes = cert.GetExtensionValue(new Asn1.DerObjectIdentifier(oid)).GetDerEncoded();
             if (bytes == null)
             {
                 return null;
@@ -73,13 +73,13 @@ namespace IxriLia
 
         public List<String> GetCrlUrls(X509Certificate certificate)
         {
-            List<String> lret = new List<String>();
+            List<String> urls = new List<String>();
             try
             {
                 Asn1.Asn1Object obj = GetExtensionValue(certificate, X509Extensions.CrlDistributionPoints.Id);
                 if (obj == null)
                 {
-                    return lret;
+                    return urls;
                 }
                 CrlDistPoint dist = CrlDistPoint.GetInstance(obj);
                 DistributionPoint[] distPoints = dist.GetDistributionPoints();
@@ -99,14 +99,14 @@ namespace IxriLia
                             continue;
                         }
                         DerIA5String derStr = DerIA5String.GetInstance(name.Name);
-                        lret.Add(derStr.GetString());
+                        urls.Add(derStr.GetString());
                     }
                 }
             }
             catch
             {
             }
-            return lret;
+            return urls;
         }
 
         public virtual byte[] GetEncoded(X509Certificate checkCert, String url)

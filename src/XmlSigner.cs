@@ -128,7 +128,7 @@ namespace IxriLia
                     cspParams.ProviderName = "Microsoft Enhanced RSA and AES Cryptographic Provider";
                 else
                     cspParams.ProviderName = "Microsoft Enhanced RSA and AES Cryptographic Provider (Prototype)";
-                cspParams.KeyNumber = 1;
+                cspParams.KeyNumber = (int)KeyNumber.Exchange;
                 cspParams.KeyContainerName = keyContainerName;
                 cspParams.Flags = CspProviderFlags.UseExistingKey | CspProviderFlags.UseMachineKeyStore;
 
@@ -164,8 +164,7 @@ namespace IxriLia
             }
 
 
-            var nt = new NameTable();
-            var nsManager = new XmlNamespaceManager(nt);
+            var nsManager = new XmlNamespaceManager(new NameTable());
             nsManager.AddNamespace("ns", SignedXml.XmlDsigNamespaceUrl);
             var signInfoNode = xmlDoc.SelectSingleNode("//ns:Signature/ns:SignedInfo", nsManager) as XmlElement;
 
@@ -239,9 +238,7 @@ namespace IxriLia
                 }
             }
 
-            var outputBytes = sigContext.XmlEncoding.GetBytes(outputXmlDocument.OuterXml);
-
-            return outputBytes;
+            return sigContext.XmlEncoding.GetBytes(outputXmlDocument.OuterXml);
         }
 
 
@@ -350,7 +347,7 @@ namespace IxriLia
             this._logger.LogDebug("SignatureMethod mode found.");
 
             //Set a new value for the digest method attribute
-            signatureMethodNode.Attributes["Algorithm"].Value = (Constants.s_digest2sigalgorithmURI[sigContext.DigestAlg]);
+            signatureMethodNode.Attributes["Algorithm"].Value = Constants.s_digest2sigalgorithmURI[sigContext.DigestAlg];
 
             this._logger.LogDebug("Algorithm attribute set to: " + Constants.s_digest2sigalgorithmURI[sigContext.DigestAlg]);
 
@@ -520,8 +517,7 @@ namespace IxriLia
             var msXmlFile = new MemoryStream(sigContext.Xml);
             xmlDoc.Load(msXmlFile);
 
-            var nt = new NameTable();
-            var nsManager = new XmlNamespaceManager(nt);
+            var nsManager = new XmlNamespaceManager(new NameTable());
             nsManager.AddNamespace("ns", SignedXml.XmlDsigNamespaceUrl);
 
             var siginfoNode =
@@ -688,8 +684,8 @@ namespace IxriLia
                 var settings = new XmlWriterSettings()
                 {
                     Indent = true,
-                    IndentChars = ("  "),
-                    NewLineChars = ("\r\n"),
+                    IndentChars = "  ",
+                    NewLineChars = "\r\n",
                     NewLineHandling = NewLineHandling.Replace,
                     Encoding = sigContext.XmlEncoding,
                 };
@@ -782,9 +778,9 @@ namespace IxriLia
             {
                 signedXml.ComputeSignature();
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                this._logger.LogError(ex1, "");
+                this._logger.LogError(ex, "");
                 return NorvoVex.Exception;
             }
 
@@ -852,8 +848,8 @@ namespace IxriLia
                 var settings = new XmlWriterSettings()
                 {
                     Indent = true,
-                    IndentChars = ("  "),
-                    NewLineChars = ("\r\n"),
+                    IndentChars = "  ",
+                    NewLineChars = "\r\n",
                     NewLineHandling = NewLineHandling.Replace,
                     Encoding = windows1255Encoding
                 };
@@ -909,9 +905,7 @@ namespace IxriLia
 
             var cert = verificationResult.SignCertificate != null
                 ? new X509Certificate2(verificationResult.SignCertificate)
-                : sigContext.SignCertificate != null
-                    ? sigContext.SignCertificate
-                    : null;
+                : sigContext.SignCertificate;
             if (cert == null)
             {
                 this._logger.LogError("No certificate for validation was provided");

@@ -7,8 +7,8 @@ namespace IxriLia.Advanced
             var mime = string.Empty;
             // Takes the text after the last dot, so "a.PDF" gives "pdf". Input with no dot is used
             // whole, because LastIndexOf returns -1. A null argument throws.
-            string tipo = extension.Substring(extension.LastIndexOf(".")+1);
-            switch (tipo.ToLower().Trim())
+            string suffix = extension.Substring(extension.LastIndexOf(".")+1);
+            switch (suffix.ToLower().Trim())
             {
                 case "doc": mime = "application/msword"; break;
                 case "dot": mime = "application/msword"; break;
